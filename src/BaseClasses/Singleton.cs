@@ -1,0 +1,10 @@
+namespace PeldaLin.IEDP.BaseClasses
+{
+    /// <summary>
+    /// One shared instance of T for the whole program.
+    /// </summary>
+    public static class Singleton<T> where T : new()
+    {
+        public static T Instance { get; } = new T();
+    }
+}
