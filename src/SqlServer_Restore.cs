@@ -100,8 +100,8 @@ namespace PeldaLin.IEDP.BackUpWorkControl
                 command.CommandText = "DELETE FROM backupmediaset WHERE media_set_id NOT IN(SELECT media_set_id FROM backupset)";
                 command.ExecuteNonQuery();
 
-                // The file is deleted only after the commit. If File.Delete throws, Rollback is
-                // still called on a transaction that has already been committed.
+                // The file is deleted only after the commit. If File.Delete throws, the committed
+                // transaction, which has no connection left, is not rolled back.
                 tran.Commit();
                 File.Delete(deletefn);
                 // The row is removed from the list only after both the history and the file are
@@ -112,7 +112,7 @@ namespace PeldaLin.IEDP.BackUpWorkControl
             catch (Exception exd)
             {
                 ShowError(exd.Message);
-                tran.Rollback();
+                if (tran.Connection != null) { tran.Rollback(); }
             }
             if (cn != null) { cn.Close(); }
         }

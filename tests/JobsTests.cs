@@ -73,6 +73,19 @@ public class JobsTests
     });
 
     [Fact]
+    public void DeleteOfAFileThatCannotGoShowsTheErrorAndThrowsNoMore() => OnUiThread(() =>
+    {
+        string file = BackUp();
+        File.Delete(file);
+        Directory.CreateDirectory(file);
+        List<string> seen = Click(Open<SqlServer_Restore>(), "btnDelBack", DialogResult.Yes, Device(file));
+        Assert.Equal(2, seen.Count);
+        Assert.StartsWith("FeedBackFailed", seen[1]);
+        Assert.Contains(Path.GetFileName(file), seen[1]);
+        Assert.True(Directory.Exists(file));
+    });
+
+    [Fact]
     public void RestoreGivesIedpBackTheBackedUpContent() => OnUiThread(() =>
     {
         string mark = Mark();
