@@ -235,7 +235,7 @@ namespace SqlServerStandIn
                 ushort nameLength = BitConverter.ToUInt16(body, at);
                 at += 2 + (nameLength == 0xFFFF ? 2 : 2 * nameLength) + 2;
                 List<KeyValuePair<string, object>> values = new List<KeyValuePair<string, object>>();
-                while (at < body.Length && body[at] != 0xFF && body[at] != 0x80)
+                while (at < body.Length && body[at] != 0xFF)
                 {
                     string name = Encoding.Unicode.GetString(body, at + 1, 2 * body[at]);
                     at += 1 + 2 * body[at] + 1;

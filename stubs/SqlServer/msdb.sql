@@ -1,5 +1,5 @@
--- msdb's backup and restore history, with the columns that the forms' SQL and the stand-in's
--- BACKUP and RESTORE use.
+-- The SQL Server stand-in's msdb: the backup and restore history tables, with the columns that
+-- the forms' SQL and the stand-in's BACKUP and RESTORE use.
 CREATE TABLE IF NOT EXISTS backupmediaset (media_set_id INTEGER PRIMARY KEY);
 CREATE TABLE IF NOT EXISTS backupmediafamily (media_set_id INTEGER NOT NULL, physical_device_name NVARCHAR(260) NOT NULL);
 CREATE TABLE IF NOT EXISTS backupset (backup_set_id INTEGER PRIMARY KEY, media_set_id INTEGER NOT NULL, database_name NVARCHAR(128), backup_finish_date DATETIME);
