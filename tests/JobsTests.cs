@@ -22,7 +22,7 @@ using Xunit;
 public class JobsTests
 {
     const string BackedUp = "数据库备份成功！", Deleted = "所选的备份已经被删除！", InUse = "目前有用户连接到数据库";
-    static readonly string Data = NewFolder();
+    static readonly string Data = NewFolder(), Iedp = Path.Combine(Data, "IEDP.db"), Msdb = Path.Combine(Data, "msdb.db");
     static readonly string ConnectionString = Singleton<DataProviderService>.Instance.GetConnectionString();
 
     static JobsTests()
@@ -38,7 +38,7 @@ public class JobsTests
         Assert.Equal(new[] { BackedUp }, Click(Open<SqlServer_backUp>(), "btnDone", DialogResult.OK, folder));
         string file = Directory.GetFiles(folder, "IEDP_BACKUP_SLSERVER_*.bak").Single();
         Assert.Equal(1L, Scalar(file, "SELECT count(*) FROM t WHERE v = @v", mark));
-        Assert.Equal(1L, Scalar(Path.Combine(Data, "msdb.db"), "SELECT count(*) FROM backupmediafamily WHERE physical_device_name = @v", Device(file)));
+        Assert.Equal(1L, Scalar(Msdb, "SELECT count(*) FROM backupmediafamily WHERE physical_device_name = @v", Device(file)));
         Assert.Equal(folder, Singleton<ApplicationCfg>.Instance.GetValue("IEDP_SQLSERVER_BACKPTH"));
         Assert.Contains("key=\"IEDP_SQLSERVER_BACKPTH\" value=\"" + folder + "\"", File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile));
         Assert.Equal(folder, Open<SqlServer_backUp>().Controls["textSelPath"].Text);
@@ -49,8 +49,8 @@ public class JobsTests
     {
         BackUp();
         List<string> recorded = new List<string>();
-        using (SqliteConnection msdb = Sqlite(Path.Combine(Data, "msdb.db")))
-        using (SqliteDataReader reader = new SqliteCommand("SELECT backup_finish_date, physical_device_name FROM backupmediafamily f JOIN backupset s ON f.media_set_id = s.media_set_id WHERE database_name = 'IEDP'", msdb).ExecuteReader())
+        using (SqliteConnection cn = Sqlite(Msdb))
+        using (SqliteDataReader reader = new SqliteCommand("SELECT backup_finish_date, physical_device_name FROM backupmediafamily f JOIN backupset s ON f.media_set_id = s.media_set_id WHERE database_name = 'IEDP'", cn).ExecuteReader())
         {
             while (reader.Read()) { recorded.Add(reader.GetDateTime(0) + " " + reader.GetString(1)); }
         }
@@ -60,14 +60,14 @@ public class JobsTests
     [Fact]
     public void DeleteRemovesFileHistoryAndRow() => OnUiThread(() =>
     {
-        string file = BackUp(), msdb = Path.Combine(Data, "msdb.db");
-        string set = Scalar(msdb, "SELECT backup_set_id FROM backupset WHERE media_set_id IN (SELECT media_set_id FROM backupmediafamily WHERE physical_device_name = @v)", Device(file)).ToString();
-        string media = Scalar(msdb, "SELECT media_set_id FROM backupset WHERE backup_set_id = @v", set).ToString();
+        string file = BackUp();
+        string set = Scalar(Msdb, "SELECT backup_set_id FROM backupset WHERE media_set_id IN (SELECT media_set_id FROM backupmediafamily WHERE physical_device_name = @v)", Device(file)).ToString();
+        string media = Scalar(Msdb, "SELECT media_set_id FROM backupset WHERE backup_set_id = @v", set).ToString();
         SqlServer_Restore form = Open<SqlServer_Restore>();
         Assert.Equal(new[] { "您确定是否删除选择的备份？", Deleted }, Click(form, "btnDelBack", DialogResult.Yes, Device(file)));
         Assert.False(File.Exists(file));
-        Assert.Equal(0L, Scalar(msdb, "SELECT (SELECT count(*) FROM backupset WHERE backup_set_id = @v) + (SELECT count(*) FROM backupfile WHERE backup_set_id = @v)", set));
-        Assert.Equal(0L, Scalar(msdb, "SELECT (SELECT count(*) FROM backupmediafamily WHERE media_set_id = @v) + (SELECT count(*) FROM backupmediaset WHERE media_set_id = @v)", media));
+        Assert.Equal(0L, Scalar(Msdb, "SELECT (SELECT count(*) FROM backupset WHERE backup_set_id = @v) + (SELECT count(*) FROM backupfile WHERE backup_set_id = @v)", set));
+        Assert.Equal(0L, Scalar(Msdb, "SELECT (SELECT count(*) FROM backupmediafamily WHERE media_set_id = @v) + (SELECT count(*) FROM backupmediaset WHERE media_set_id = @v)", media));
         Assert.DoesNotContain(Rows(form), r => r.EndsWith(Device(file)));
         Assert.DoesNotContain(Rows(Open<SqlServer_Restore>()), r => r.EndsWith(Device(file)));
     });
@@ -90,10 +90,10 @@ public class JobsTests
     {
         string mark = Mark();
         string file = BackUp();
-        Scalar(Path.Combine(Data, "IEDP.db"), "DELETE FROM t WHERE v = @v", mark);
+        Scalar(Iedp, "DELETE FROM t WHERE v = @v", mark);
         Assert.Equal(new[] { "您确定是否还原现有的数据库？", "您已经成功地还原了数据库，需要重新进入系统，请按<确认>按钮退出！" },
             Click(Open<SqlServer_Restore>(), "btnRestor", DialogResult.Yes, Device(file)));
-        Assert.Equal(1L, Scalar(Path.Combine(Data, "IEDP.db"), "SELECT count(*) FROM t WHERE v = @v", mark));
+        Assert.Equal(1L, Scalar(Iedp, "SELECT count(*) FROM t WHERE v = @v", mark));
     });
 
     [Fact]
@@ -107,7 +107,7 @@ public class JobsTests
             List<string> seen = Click(Open<SqlServer_Restore>(), "btnRestor", DialogResult.Yes, Device(file));
             Assert.StartsWith(InUse, seen.Last());
         }
-        Assert.Equal(1L, Scalar(Path.Combine(Data, "IEDP.db"), "SELECT count(*) FROM t WHERE v = @v", mark));
+        Assert.Equal(1L, Scalar(Iedp, "SELECT count(*) FROM t WHERE v = @v", mark));
     });
 
     [Fact]
@@ -135,13 +135,13 @@ public class JobsTests
     {
         string file = BackUp();
         string mark = Mark();
-        Scalar(Path.Combine(Data, "IEDP.db"), "DELETE FROM t WHERE v = @v", mark);
+        Scalar(Iedp, "DELETE FROM t WHERE v = @v", mark);
         SqlServer_Restore form = Open<SqlServer_Restore>();
         Assert.Single(Click(form, "btnDelBack", DialogResult.No, Device(file)));
         Assert.Single(Click(form, "btnRestor", DialogResult.No, Device(file)));
         Assert.True(File.Exists(file));
         Assert.Contains(Rows(Open<SqlServer_Restore>()), r => r.EndsWith(Device(file)));
-        Assert.Equal(0L, Scalar(Path.Combine(Data, "IEDP.db"), "SELECT count(*) FROM t WHERE v = @v", mark));
+        Assert.Equal(0L, Scalar(Iedp, "SELECT count(*) FROM t WHERE v = @v", mark));
     });
 
     static string NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "iedp-" + Guid.NewGuid().ToString("N"))).FullName;
@@ -150,7 +150,7 @@ public class JobsTests
     static string Mark()
     {
         string mark = Guid.NewGuid().ToString("N");
-        Scalar(Path.Combine(Data, "IEDP.db"), "CREATE TABLE IF NOT EXISTS t (v TEXT); INSERT INTO t VALUES (@v)", mark);
+        Scalar(Iedp, "CREATE TABLE IF NOT EXISTS t (v TEXT); INSERT INTO t VALUES (@v)", mark);
         return mark;
     }
 

@@ -369,14 +369,10 @@ namespace SqlServerStandIn
                 {
                     throw new SqlError(3201, "Cannot open backup device '" + disk + "'. Operating system error: " + e.Message.Replace('\n', ' '));
                 }
-                using (SqliteConnection msdb = server.Open("msdb"))
-                {
-                    Exec(msdb, "BEGIN; INSERT INTO backupmediaset DEFAULT VALUES;"
-                        + " INSERT INTO backupmediafamily (media_set_id, physical_device_name) VALUES (last_insert_rowid(), @disk);"
-                        + " INSERT INTO backupset (media_set_id, database_name, backup_finish_date) SELECT max(media_set_id), @db, @now FROM backupmediaset;"
-                        + " INSERT INTO backupfile (backup_set_id, physical_name) VALUES (last_insert_rowid(), @file); COMMIT",
-                        new Dictionary<string, object> { { "@disk", disk }, { "@db", db }, { "@now", DateTime.Now }, { "@file", server.PathOf(db) } });
-                }
+                Record(db, disk, "INSERT INTO backupmediaset DEFAULT VALUES;"
+                    + " INSERT INTO backupmediafamily (media_set_id, physical_device_name) VALUES (last_insert_rowid(), @disk);"
+                    + " INSERT INTO backupset (media_set_id, database_name, backup_finish_date) SELECT max(media_set_id), @db, @now FROM backupmediaset;"
+                    + " INSERT INTO backupfile (backup_set_id, physical_name) VALUES (last_insert_rowid(), @file);");
             }
 
             /// <summary>Replaces the database with the backup file's content, when no session uses it.</summary>
@@ -395,12 +391,18 @@ namespace SqlServerStandIn
                     }
                     File.Copy(file, server.PathOf(db), true);
                 }
+                Record(db, disk, "INSERT INTO restorehistory (restore_date, destination_database_name, backup_set_id)"
+                    + " SELECT @now, @db, max(backup_set_id) FROM backupset WHERE media_set_id IN (SELECT media_set_id FROM backupmediafamily WHERE physical_device_name = @disk);"
+                    + " INSERT INTO restorefile (restore_history_id, destination_phys_name) SELECT max(restore_history_id), @file FROM restorehistory;"
+                    + " INSERT INTO restorefilegroup (restore_history_id, filegroup_name) SELECT max(restore_history_id), 'PRIMARY' FROM restorehistory;");
+            }
+
+            /// <summary>Records a backup or restore of db with disk in msdb, in one transaction.</summary>
+            void Record(string db, string disk, string sql)
+            {
                 using (SqliteConnection msdb = server.Open("msdb"))
                 {
-                    Exec(msdb, "BEGIN; INSERT INTO restorehistory (restore_date, destination_database_name, backup_set_id)"
-                        + " SELECT @now, @db, max(backup_set_id) FROM backupset WHERE media_set_id IN (SELECT media_set_id FROM backupmediafamily WHERE physical_device_name = @disk);"
-                        + " INSERT INTO restorefile (restore_history_id, destination_phys_name) SELECT max(restore_history_id), @file FROM restorehistory;"
-                        + " INSERT INTO restorefilegroup (restore_history_id, filegroup_name) SELECT max(restore_history_id), 'PRIMARY' FROM restorehistory; COMMIT",
+                    Exec(msdb, "BEGIN; " + sql + " COMMIT",
                         new Dictionary<string, object> { { "@disk", disk }, { "@db", db }, { "@now", DateTime.Now }, { "@file", server.PathOf(db) } });
                 }
             }
