@@ -89,8 +89,7 @@ public class JobsTests
     public void RestoreGivesIedpBackTheBackedUpContent() => OnUiThread(() =>
     {
         string mark = Mark();
-        string file = BackUp();
-        Scalar(Iedp, "DELETE FROM t WHERE v = @v", mark);
+        string file = BackUpThenRemove(mark);
         Assert.Equal(new[] { "您确定是否还原现有的数据库？", "您已经成功地还原了数据库，需要重新进入系统，请按<确认>按钮退出！" },
             Click(Open<SqlServer_Restore>(), "btnRestor", DialogResult.Yes, Device(file)));
         Assert.Equal(1L, Scalar(Iedp, "SELECT count(*) FROM t WHERE v = @v", mark));
@@ -133,9 +132,8 @@ public class JobsTests
     [Fact]
     public void AnsweringNoChangesNothing() => OnUiThread(() =>
     {
-        string file = BackUp();
         string mark = Mark();
-        Scalar(Iedp, "DELETE FROM t WHERE v = @v", mark);
+        string file = BackUpThenRemove(mark);
         SqlServer_Restore form = Open<SqlServer_Restore>();
         Assert.Single(Click(form, "btnDelBack", DialogResult.No, Device(file)));
         Assert.Single(Click(form, "btnRestor", DialogResult.No, Device(file)));
@@ -160,6 +158,14 @@ public class JobsTests
         string folder = NewFolder();
         Assert.Equal(new[] { BackedUp }, Click(Open<SqlServer_backUp>(), "btnDone", DialogResult.OK, folder));
         return Directory.GetFiles(folder).Single();
+    }
+
+    /// <summary>Backs IEDP up, then removes the marked row from IEDP; returns the file.</summary>
+    static string BackUpThenRemove(string mark)
+    {
+        string file = BackUp();
+        Scalar(Iedp, "DELETE FROM t WHERE v = @v", mark);
+        return file;
     }
 
     /// <summary>The name the backup form gave the file, as msdb and the restore form know it.</summary>
