@@ -100,10 +100,10 @@ namespace PeldaLin.IEDP.BackUpWorkControl
                 command.CommandText = "DELETE FROM backupmediaset WHERE media_set_id NOT IN(SELECT media_set_id FROM backupset)";
                 command.ExecuteNonQuery();
 
-                // The file is deleted only after the commit. If File.Delete throws, the committed
-                // transaction, which has no connection left, is not rolled back.
-                tran.Commit();
+                // The file is deleted before the commit, so that if File.Delete throws, the
+                // history is rolled back and the backup stays listed.
                 File.Delete(deletefn);
+                tran.Commit();
                 // The row is removed from the list only after both the history and the file are
                 // gone.
                 listVBack.Items.Remove(listVBack.SelectedItems[0]);
@@ -257,6 +257,7 @@ namespace PeldaLin.IEDP.BackUpWorkControl
         {
             FeedBackFailed failedForm = new FeedBackFailed(errmsg);
             failedForm.ShowDialog();
+            failedForm.Dispose();
         }
 
         protected override void Dispose(bool disposing)

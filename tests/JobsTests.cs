@@ -73,7 +73,7 @@ public class JobsTests
     });
 
     [Fact]
-    public void DeleteOfAFileThatCannotGoShowsTheErrorAndThrowsNoMore() => OnUiThread(() =>
+    public void DeleteOfAFileThatCannotGoShowsTheErrorAndKeepsTheHistory() => OnUiThread(() =>
     {
         string file = BackUp();
         File.Delete(file);
@@ -83,6 +83,7 @@ public class JobsTests
         Assert.StartsWith("FeedBackFailed", seen[1]);
         Assert.Contains(Path.GetFileName(file), seen[1]);
         Assert.True(Directory.Exists(file));
+        Assert.Contains(Rows(Open<SqlServer_Restore>()), r => r.EndsWith(Device(file)));
     });
 
     [Fact]
