@@ -117,6 +117,7 @@ namespace PeldaLin.IEDP.BackUpWorkControl
         {
             FeedBackFailed failedForm = new FeedBackFailed(errmsg);
             failedForm.ShowDialog();
+            failedForm.Dispose();
         }
 
         private void btnDone_Click(object sender, EventArgs e)
