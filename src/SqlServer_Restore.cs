@@ -49,8 +49,7 @@ namespace PeldaLin.IEDP.BackUpWorkControl
                 return;
             }
 
-            SqlConnection cn = null;
-            cn = new SqlConnection(conncstring);
+            SqlConnection cn = new SqlConnection(conncstring);
             try
             {
                 cn.Open();
@@ -120,8 +119,7 @@ namespace PeldaLin.IEDP.BackUpWorkControl
         private void InitBacksets()
         {
             listVBack.Items.Clear();
-            SqlConnection cn = null;
-            cn = new SqlConnection(conncstring);
+            SqlConnection cn = new SqlConnection(conncstring);
             try
             {
                 cn.Open();
@@ -180,8 +178,7 @@ namespace PeldaLin.IEDP.BackUpWorkControl
             {
                 return;
             }
-            SqlConnection cn = null;
-            cn = new SqlConnection(conncstring);
+            SqlConnection cn = new SqlConnection(conncstring);
             try
             {
                 cn.Open();

@@ -63,8 +63,7 @@ namespace PeldaLin.IEDP.BackUpWorkControl
                     return;
                 }
             }
-            SqlConnection cn = null;
-            cn = new SqlConnection(conncstring);
+            SqlConnection cn = new SqlConnection(conncstring);
             try
             {
                 cn.Open();
